@@ -1,0 +1,11 @@
+using UnityEngine;
+
+public class UIStarter : MonoBehaviour {
+
+	public GameObject CanvasObject;
+
+	// Use this for initialization
+	void Start () {
+		CanvasObject.SetActive(true);
+	}
+}
