@@ -52,6 +52,28 @@ public class AdsManagerScript : MonoBehaviour
 
     void OnEnable()
     {
+        MoPubManager.OnSdkInitializedEvent += SdkInitialized;
+        MoPubManager.OnConsentStatusChangedEvent += ConsentStatusChanged;
+        MoPubManager.OnBannerLoadedEvent += BannerLoaded;
+        MoPubManager.OnRewardsAvailableEvent += LoadAvailableRewards;
+        MoPubManager.OnAdLoadedEvent += AdLoaded;
+        MoPubManager.OnAdFailedEvent += AdFailed;
+        MoPubManager.OnAdDismissedEvent += AdDismissed;
+        MoPubManager.OnAdExpiredEvent += AdExpired;
+        MoPubManager.OnAdCompleteEvent += AdComplete;
+    }
+
+    void OnDisable()
+    {
+        MoPubManager.OnSdkInitializedEvent -= SdkInitialized;
+        MoPubManager.OnConsentStatusChangedEvent -= ConsentStatusChanged;
+        MoPubManager.OnBannerLoadedEvent -= BannerLoaded;
+        MoPubManager.OnRewardsAvailableEvent -= LoadAvailableRewards;
+        MoPubManager.OnAdLoadedEvent -= AdLoaded;
+        MoPubManager.OnAdFailedEvent -= AdFailed;
+        MoPubManager.OnAdDismissedEvent -= AdDismissed;
+        MoPubManager.OnAdExpiredEvent -= AdExpired;
+        MoPubManager.OnAdCompleteEvent -= AdComplete;
     }
 
     public void PauseBanner()

@@ -46,6 +46,7 @@ public class GPCVideoWidget : MonoBehaviour
         // Stays hidden until a video has been prepared.
         Container.gameObject.SetActive(false);
         squareVideoObject.SetActive(false);
+        TryRequestVideo();
     }
 
     void TryRequestVideo() {
@@ -96,13 +97,13 @@ public class GPCVideoWidget : MonoBehaviour
         // Kept so a later click reports the video that is being shown.
         _currentVideoInfos = squareInfos;
         
-        GameScript.LogAppEvent("ShowXPromo", "XPromo", additional_fields: new Dictionary<string, object> { { "app",squareAppName.text } });
+        GameScript.LogAppEvent("ShowXPromo", "XPromo", dimensions: new Dictionary<string, object> { { "app",squareAppName.text } });
 
         StartCoroutine(PlayVideo(squareInfos));
     }
 
     public void OnClick() {
-        GameScript.LogAppEvent("ClickXPromo", "XPromo", additional_fields: new Dictionary<string, object> { { "app",squareAppName.text } });
+        GameScript.LogAppEvent("ClickXPromo", "XPromo", dimensions: new Dictionary<string, object> { { "app",squareAppName.text } });
         crosspromoManager.HandleVideoClick(_currentVideoInfos);
     }
 }

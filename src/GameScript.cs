@@ -673,6 +673,7 @@ public class GameScript : MonoBehaviour
     // Use this for initialization
     void Start()
     {
+        FB.Init();
         UpdatePostProcessing();
         // The presence of this marker file records consent given in an earlier session.
         if (File.Exists(Path.Combine(Application.persistentDataPath, "gdpr.txt")))
