@@ -23,7 +23,6 @@ public static class MoPubAndroid
     static bool _initialized, _consentGranted;
     static readonly HashSet<string> _loaded = new HashSet<string>(), _loading = new HashSet<string>(), _banners = new HashSet<string>();
     static readonly List<KeyValuePair<int, Action>> _pending = new List<KeyValuePair<int, Action>>();
-    static int _frame;
     static MoPubTicker _ticker;
 
     static MoPubAndroid()
@@ -95,7 +94,7 @@ public static class MoPubAndroid
         Load(adUnitId, true);
     }
 
-    /// <summary>A query the game makes every frame, so it prints nothing.</summary>
+    // A query the game makes every frame, so it prints nothing.
     public static bool HasRewardedVideo(string adUnitId)
     {
         return _loaded.Contains(adUnitId);
@@ -187,7 +186,7 @@ public static class MoPubAndroid
     /// <summary>Queues an event for the given number of frames later.</summary>
     static void Post(int frames, Action action)
     {
-        _pending.Add(new KeyValuePair<int, Action>(_frame + frames, action));
+        _pending.Add(new KeyValuePair<int, Action>(Time.frameCount + frames, action));
         if (_ticker == null)
         {
             GameObject go = new GameObject("[MoPub]");
@@ -197,14 +196,11 @@ public static class MoPubAndroid
         }
     }
 
-    /// <summary>
-    /// Runs the events that are due. The frame number moves on in LateUpdate, so an event posted
-    /// anywhere in a frame's updates is due in the next frame whatever the update order.
-    /// </summary>
+    /// <summary>Runs the events that are due in this frame.</summary>
     internal static void Deliver()
     {
-        List<KeyValuePair<int, Action>> due = _pending.FindAll(p => p.Key <= _frame);
-        _pending.RemoveAll(p => p.Key <= _frame);
+        List<KeyValuePair<int, Action>> due = _pending.FindAll(p => p.Key <= Time.frameCount);
+        _pending.RemoveAll(p => p.Key <= Time.frameCount);
         foreach (KeyValuePair<int, Action> p in due)
         {
             try
@@ -217,11 +213,6 @@ public static class MoPubAndroid
             }
         }
     }
-
-    internal static void NextFrame()
-    {
-        _frame++;
-    }
 }
 
 /// <summary>The hidden object that delivers MoPub events on later frames.</summary>
@@ -230,10 +221,5 @@ internal class MoPubTicker : MonoBehaviour
     void Update()
     {
         MoPubAndroid.Deliver();
-    }
-
-    void LateUpdate()
-    {
-        MoPubAndroid.NextFrame();
     }
 }

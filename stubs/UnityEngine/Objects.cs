@@ -364,7 +364,7 @@ namespace UnityEngine
         {
             foreach (var f in t.GetFields(Fields))
             {
-                if (!f.IsInitOnly && !f.IsNotSerialized && (f.IsPublic || f.IsDefined(typeof(SerializeField), false))
+                if (!f.IsInitOnly && !f.IsDefined(typeof(NonSerializedAttribute), false) && (f.IsPublic || f.IsDefined(typeof(SerializeField), false))
                     && TryCopy(f.GetValue(from), f.FieldType, map, depth, out var value))
                 {
                     f.SetValue(to, value);
@@ -440,7 +440,7 @@ namespace UnityEngine
                 return Copyable(t.GetGenericArguments()[0]);
             }
             var asm = t.Assembly.GetName().Name;
-            return t.IsClass && !t.IsAbstract && (t.Attributes & TypeAttributes.Serializable) != 0 && !typeof(Delegate).IsAssignableFrom(t)
+            return t.IsClass && !t.IsAbstract && t.IsDefined(typeof(SerializableAttribute), false) && !typeof(Delegate).IsAssignableFrom(t)
                 && !asm.StartsWith("System") && !asm.StartsWith("Microsoft") && !asm.StartsWith("Newtonsoft") && asm != "mscorlib" && asm != "netstandard";
         }
     }
