@@ -28,59 +28,17 @@ namespace Example
         }
 
         /// <summary>
-        /// Finds an object by its hierarchy path; "Name[2]" picks the third of several siblings (or
-        /// roots) of that name, as the clones of line 0 are all named "Line0(Clone)".
+        /// The object at a hierarchy path; "Name[2]" picks the third of several objects of that
+        /// name, as the clones of line 0 are all named "Line0(Clone)".
         /// </summary>
         public static GameObject Find(string path)
         {
-            GameObject found = null;
-            foreach (string part in path.Split('/'))
-            {
-                string name = part;
-                int index = 0;
-                int bracket = part.LastIndexOf('[');
-                if (bracket > 0 && part.EndsWith("]") && int.TryParse(part.Substring(bracket + 1, part.Length - bracket - 2), out index))
-                {
-                    name = part.Substring(0, bracket);
-                }
-                IEnumerable<Transform> candidates = found == null ? Roots() : Children(found.transform);
-                found = null;
-                foreach (Transform candidate in candidates)
-                {
-                    if (candidate.name == name && index-- == 0)
-                    {
-                        found = candidate.gameObject;
-                        break;
-                    }
-                }
-                if (found == null)
-                {
-                    return null;
-                }
-            }
-            return found;
+            return EngineHost.Find(path);
         }
 
         public static bool Tap(string path)
         {
-            GameObject go = Find(path);
-            return go != null && EngineHost.Tap(go);
-        }
-
-        static IEnumerable<Transform> Children(Transform parent)
-        {
-            for (int i = 0; i < parent.childCount; i++)
-            {
-                yield return parent.GetChild(i);
-            }
-        }
-
-        static IEnumerable<Transform> Roots()
-        {
-            foreach (GameObject root in EngineHost.Roots())
-            {
-                yield return root.transform;
-            }
+            return EngineHost.Tap(path);
         }
 
         // ---------------------------------------------------------------- game

@@ -1,6 +1,9 @@
-// Stand-in for the cross-promo SDK core (an ad service): keeps interstitial images and shows an interstitial.
+// Stand-in for the cross-promo SDK core (an ad service): keeps interstitial images in its cache (in
+// memory and in a folder of persistentDataPath, so a later start still has them) and shows an
+// interstitial.
 using System;
 using System.Collections.Generic;
+using System.IO;
 using UnityEngine;
 using UnityEngine.UI;
 
@@ -17,16 +20,39 @@ public class GPCDisplayer : MonoBehaviour
         get { return shown != null; }
     }
 
+    private static string CachePath(string key)
+    {
+        string folder = Path.Combine(Application.persistentDataPath, "gpc_cache");
+        Directory.CreateDirectory(folder);
+        return Path.Combine(folder, key);
+    }
+
     public void PutInCache(string key, Texture2D texture)
     {
         cache[key] = texture;
+        File.WriteAllBytes(CachePath(key), texture.EncodeToPNG());
         GPCLogs.Log("GPCDisplayer : " + key + " cached", GPCLogs.LogLevel.ALL_EVENTS);
     }
 
     internal Texture2D GetCached(string key)
     {
         Texture2D texture;
-        return key != null && cache.TryGetValue(key, out texture) ? texture : null;
+        if (key == null)
+        {
+            return null;
+        }
+        if (cache.TryGetValue(key, out texture))
+        {
+            return texture;
+        }
+        if (!File.Exists(CachePath(key)))
+        {
+            return null;
+        }
+        texture = new Texture2D(2, 2);
+        texture.LoadImage(File.ReadAllBytes(CachePath(key)));
+        cache[key] = texture;
+        return texture;
     }
 
     // The interstitial: a full-screen RawImage that is the store link, with a close button on it.

@@ -177,21 +177,7 @@ public class GPCManager : MonoBehaviour
             displayer = GetComponent<GPCDisplayer>();
             if (displayer == null) displayer = gameObject.AddComponent<GPCDisplayer>();
         }
-        // A stored download date makes the server answer 304, so it is dropped for a file that is
-        // not on disk (or, for images, not in this run's cache) to have it fetched again.
-        ForgetDateUnless(placement.GetIconURL(), File.Exists(GPCTools.FilenameFromURL(placement.GetIconURL())));
-        if (placement.HasVideo()) ForgetDateUnless(placement.GetVideoURL(), File.Exists(GPCTools.FilenameFromURL(placement.GetVideoURL())));
-        if (placement.HasPortraitImage()) ForgetDateUnless(placement.GetPortraitURL(), displayer.GetCached(Path.GetFileName(placement.GetPortraitURL())) != null);
-        if (placement.HasLandscapeImage()) ForgetDateUnless(placement.GetLandscapeURL(), displayer.GetCached(Path.GetFileName(placement.GetLandscapeURL())) != null);
         downloader.LoadResources(placement);
-    }
-
-    private static void ForgetDateUnless(string url, bool present)
-    {
-        if (!present)
-        {
-            PlayerPrefs.SetString("date_" + GPCTools.FilenameFromURL(url), "");
-        }
     }
 
     internal void OnIconReady(GPCPlacement placement)

@@ -133,21 +133,26 @@ namespace UnityEngine
         // Root objects in creation order, inactive ones included.
         public static GameObject[] Roots() => s_Objects.Where(g => !g.m_Destroyed && g.transform.m_Parent == null).ToArray();
 
+        // "Root/Child/Grandchild"; "Name[2]" picks the third of several siblings (or roots) of that name.
         public static GameObject Find(string path)
         {
-            var parts = (path ?? "").Trim('/').Split('/', 2);
-            foreach (var go in Roots())
+            GameObject found = null;
+            foreach (var part in (path ?? "").Trim('/').Split('/'))
             {
-                if (go.name == parts[0])
+                string name = part;
+                int index = 0, bracket = part.LastIndexOf('[');
+                if (bracket > 0 && part.EndsWith("]") && int.TryParse(part.Substring(bracket + 1, part.Length - bracket - 2), out index))
                 {
-                    var t = parts.Length == 1 ? go.transform : go.transform.Find(parts[1]);
-                    if (t != null)
-                    {
-                        return t.gameObject;
-                    }
+                    name = part.Substring(0, bracket);
+                }
+                var candidates = found == null ? Roots() : found.transform.m_Children.Select(t => t.gameObject).ToArray();
+                found = candidates.Where(g => g.name == name).Skip(index).FirstOrDefault();
+                if (found == null)
+                {
+                    return null;
                 }
             }
-            return null;
+            return found;
         }
 
         public static bool Tap(string path) => Tap(Find(path));
