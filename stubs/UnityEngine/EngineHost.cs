@@ -196,7 +196,13 @@ namespace UnityEngine
                     return;
                 }
                 var text = go.GetComponent<Text>();
-                sb.Append(p).Append(text != null ? " \"" + text.text + "\"" : "").Append('\n');
+                var image = go.GetComponent<Image>();
+                sb.Append(p).Append(text != null ? " \"" + text.text + "\"" : "");
+                if (image != null && image.color != Color.white)
+                {
+                    sb.Append(FormattableString.Invariant($" color({image.color.r:0.##}, {image.color.g:0.##}, {image.color.b:0.##}, {image.color.a:0.##})"));
+                }
+                sb.Append('\n');
                 foreach (var c in go.transform.m_Children.ToArray())
                 {
                     Walk(c.gameObject, p + "/" + c.name);
