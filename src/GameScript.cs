@@ -2195,11 +2195,11 @@ public class GameScript : MonoBehaviour
         // start before save, and both in the past.
         if (data.saveTime < DateTime.UtcNow && data.doubleStart < DateTime.UtcNow &&
             data.doubleStart < data.saveTime) {
-            // _MultiplyerStart is set before AwayBonus, which reads it to split the absence into
-            // multiplier and normal time.
+            // _MultiplyerStart and _DoubleDuration are set before AwayBonus, which reads them to
+            // split the absence into multiplier and normal time.
             _MultiplyerStart = data.doubleStart;
-            AwayBonus(data.saveTime);
             _DoubleDuration = data.doubleDuration;
+            AwayBonus(data.saveTime);
             MultiplyerOn = DateTime.UtcNow < data.doubleStart.AddMinutes(data.doubleDuration);
         }
         else

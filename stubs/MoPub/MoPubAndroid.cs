@@ -63,13 +63,11 @@ public static class MoPubAndroid
     public static void InitializeSdk(MoPubBase.SdkConfiguration config)
     {
         Debug.Log("MoPub: InitializeSdk " + config.AdUnitId + " networks " + string.Join(", ", config.NetworksToInit ?? new MoPubBase.RewardedNetwork[0]));
+        // Like the SDK, an initialisation after the first (a scene's new ads manager) is answered too.
         Post(1, () =>
         {
-            if (!_initialized)
-            {
-                _initialized = true;
-                MoPubManager.SdkInitialized();
-            }
+            _initialized = true;
+            MoPubManager.SdkInitialized();
         });
     }
 
