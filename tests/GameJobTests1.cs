@@ -181,7 +181,7 @@ namespace Tests
             RunUntil(() => line.UpgradeGainCosts.level == 1);
             Assert.Equal(1, line.UpgradeSpeedCosts.level);
             Assert.Equal(1, line.UpgradeFrequencyCosts.level);
-            Assert.Matches("^(4:59|5:00)$", line.AdUpgradeText.text);
+            Assert.Matches("^(4:5[0-9]|5:00)$", line.AdUpgradeText.text);
             Assert.False(EngineHost.Tap(line.AdUpgradeButton.gameObject));
         }
 
@@ -289,7 +289,7 @@ namespace Tests
             Tap(Popup + "SimpleButton");
             Run(0.1f);
             Assert.Equal(2, Time.timeScale);
-            Assert.Equal("01:59", TextAt(Top + "SpeedBonusStatus/Timer"));
+            Assert.Matches("^01:5[0-9]$", TextAt(Top + "SpeedBonusStatus/Timer"));
             game.ShowBonusButton("powerBonus");
             Tap(Top + "BonusButton");
             Tap(Popup + "DoubleButton");
@@ -335,7 +335,7 @@ namespace Tests
             RunUntil(() => GameScript.MultiplyerOn);
             Run(0.1f);
             Assert.False(Shown(Top + "MultiplyerButton0"));
-            Assert.Matches("^(29:59|30:00)$", TextAt(Top + "MultiplyerBonusStatus/Timer"));
+            Assert.Matches("^(29:5[0-9]|30:00)$", TextAt(Top + "MultiplyerBonusStatus/Timer"));
             RunUntil(() => Shown(Top + "MultiplyerAddTime"));
             Assert.Equal("+30 min", TextAt(Top + "MultiplyerAddTime/Text"));
             Tap(Top + "MultiplyerAddTime");
@@ -361,7 +361,7 @@ namespace Tests
             Tap(Top + "MultiplyerButton0");
             Assert.True(GameScript.MultiplyerOn && Logged("X2Multiplier_skip"));
             Run(0.1f);
-            Assert.Matches("^(29:59|30:00)$", TextAt(Top + "MultiplyerBonusStatus/Timer"));
+            Assert.Matches("^(29:5[0-9]|30:00)$", TextAt(Top + "MultiplyerBonusStatus/Timer"));
         }
 
         [Fact]

@@ -207,10 +207,7 @@ namespace Tests
                 GPCLogs.Log(level + " some", GPCLogs.LogLevel.SOME_EVENTS);
                 GPCLogs.Log(level + " few", GPCLogs.LogLevel.FEW_EVENTS);
                 GPCLogs.LogError(level + " error");
-                if (level != GPCLogs.LogLevel.ALL_EVENTS)
-                {
-                    GPCLogs.LogWarning(level + " warning");
-                }
+                GPCLogs.LogWarning(level + " warning");
                 expected.AddRange(shown.Select(s => level + " " + s));
                 Assert.Equal(expected, Log);
             }

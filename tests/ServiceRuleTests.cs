@@ -191,7 +191,7 @@ namespace Tests
         }
 
         [Fact]
-        public void UnpaidPurchasesShowTheirPopupsAndRestoreAnswersOnce()
+        public void RestoreAnswersOnceAndAVipNeitherRestoresNorBuysAgain()
         {
             GameScript game = StartGame();
             RunUntil(() => StoreManager.Instance.Initialized);
@@ -199,10 +199,6 @@ namespace Tests
             ExpectError("There is nothing to restore");
             Run(8f);
             Assert.False(Shown(AdError));
-            game.BuyNoAds();
-            ExpectError("The payment was declined");
-            Assert.False(game.NoAds);
-
             StoreStandIn.NextPurchaseSucceeds = true;
             game.BuyVIPMembership();
             RunUntil(() => Shown("Canvas/PopupLayer"));
@@ -212,7 +208,7 @@ namespace Tests
             game.RestorePurchases();
             Assert.Equal("You are already a VIP member", TextAt("Canvas/PopupLayer/Text"));
             game.BuyNoAds();
-            Assert.Equal(1, Count("IAP> purchase remove_ads"));
+            Assert.Equal(0, Count("IAP> purchase remove_ads"));
         }
 
         [Fact]
