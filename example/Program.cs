@@ -92,7 +92,7 @@ namespace Example
                         return now + Number(words[1]);
                     case "tap":
                         string path = line.Substring(4).Trim();
-                        if (!Scenes.Tap(path))
+                        if (!EngineHost.Tap(path))
                         {
                             Console.WriteLine("Nothing to tap at " + path);
                         }

@@ -1,8 +1,6 @@
-using System;
 using System.Collections.Generic;
 using Assets;
 using UnityEngine;
-using UnityEngine.EventSystems;
 using UnityEngine.PostProcessing;
 using UnityEngine.UI;
 using UnityEngine.Video;
@@ -25,20 +23,6 @@ namespace Example
             EngineHost.RegisterScene("game", BuildGame);
             EngineHost.RegisterScene("crosspromo", BuildCrossPromo);
             EngineHost.RegisterScene("haptic", BuildHaptic);
-        }
-
-        /// <summary>
-        /// The object at a hierarchy path; "Name[2]" picks the third of several objects of that
-        /// name, as the clones of line 0 are all named "Line0(Clone)".
-        /// </summary>
-        public static GameObject Find(string path)
-        {
-            return EngineHost.Find(path);
-        }
-
-        public static bool Tap(string path)
-        {
-            return EngineHost.Tap(path);
         }
 
         // ---------------------------------------------------------------- game
@@ -75,7 +59,8 @@ namespace Example
             canvas.AddComponent<CanvasScaler>();
             GameScript game = canvas.AddComponent<GameScript>();
             Make("UIStarter").AddComponent<UIStarter>().CanvasObject = canvas;
-            Make("Fog").transform.position = new Vector3(0, 5.5f, 2);
+            game.FogSprite = Make("Fog").transform;
+            game.FogSprite.position = new Vector3(0, 5.5f, 2);
 
             LevelScript line = Line(game, cashBonus, speedBonus, powerBonus, frenzyBonus);
             game.Levels.Add(line);
@@ -83,7 +68,6 @@ namespace Example
             game.Camera = camera;
             game.CameraTransform = camera.transform;
             game.postProcessingProfile = profile;
-            game.FogSprite = Find("Fog").transform;
 
             Transform top = Ui("TopBanner", canvas.transform).transform;
             game.TopBanner = (RectTransform)top;

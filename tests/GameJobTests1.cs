@@ -148,7 +148,7 @@ namespace Tests
         {
             StartGame();
             Run(0.1f);
-            Assert.False(Scenes.Tap(Speed));
+            Assert.False(EngineHost.Tap(Speed));
             Command("SetBalance 50");
             Run(0.1f);
             Tap(Speed);

@@ -88,12 +88,12 @@ namespace Tests
 
         protected static GameObject Find(string path)
         {
-            return Scenes.Find(path);
+            return EngineHost.Find(path);
         }
 
         protected static void Tap(string path)
         {
-            Assert.True(Scenes.Tap(path), "nothing to tap at " + path);
+            Assert.True(EngineHost.Tap(path), "nothing to tap at " + path);
         }
 
         protected static string TextAt(string path)
