@@ -18,8 +18,6 @@ namespace Tests
     {
         const string Top = "Canvas/TopBanner/", Popup = "Canvas/PopupLayer/", Speed = "Line0/UI/ButtonUpgrades/ButtonSpeed";
 
-        internal static void Command(string line) => CommandHandlers.RunCommand(line);
-
         static void TapOn(Component c) => Assert.True(EngineHost.Tap(c.gameObject), "nothing to tap on " + c.name);
 
         static bool Tappable(string path) => Shown(path) && Find(path).GetComponent<EventTrigger>().enabled;

@@ -19,7 +19,6 @@ namespace Tests
     {
         const string X2 = "Canvas/TopBanner/MultiplyerButton0";
         const string Popup = "Canvas/PopupLayer";
-        const string AdError = "Canvas/AdErrorPopup";
         readonly CultureInfo _culture = CultureInfo.CurrentCulture;
 
         public override void Dispose()
@@ -28,15 +27,11 @@ namespace Tests
             base.Dispose();
         }
 
-        static void Cmd(string line) => CommandHandlers.RunCommand(line);
-
         static bool Ready(string path) => Shown(path) && Find(path).GetComponent<EventTrigger>().enabled;
 
         static bool Scheduled(int id) => LocalNotification.Notifications.Any(n => n.Id == id);
 
         static GameSaveData Saved() => JSONUtils.LoadJson<GameSaveData>("save.json");
-
-        int Count(string part) => Log.Count(l => l.Contains(part));
 
         GameScript StartInGdprRegion()
         {
@@ -46,17 +41,10 @@ namespace Tests
             return game;
         }
 
-        void ExpectError(string message)
-        {
-            RunUntil(() => Shown(AdError));
-            Assert.Equal(message, TextAt(AdError + "/Message"));
-            Tap(AdError + "/OK");
-        }
-
         void UnlockNextLine(string line, int level, string balance)
         {
-            Cmd("SetLevel " + level);
-            Cmd("SetBalance " + balance);
+            Command("SetLevel " + level);
+            Command("SetBalance " + balance);
             Run(0.1f);
             Tap(line + "/UI/ButtonUnlock");
         }
@@ -134,7 +122,7 @@ namespace Tests
         {
             File.WriteAllText(Path.Combine(DataPath, "config.json"), "{\"panels\":[{\"forcePushNotifications\":true}]}");
             StartGame();
-            Cmd("SetLevel 2");
+            Command("SetLevel 2");
             RunUntil(() => Ready(X2) && AdsManagerScript.Instance.IsRewardedAdAvailable("Double"));
             Tap(X2);
             RunUntil(() => Scheduled(3));
@@ -146,7 +134,7 @@ namespace Tests
             Assert.All(daily, n => Assert.Equal(TimeSpan.FromDays(1), n.Repeat));
             Assert.True(Logged("Notif> Insufficient min gain for notif."));
 
-            Cmd("SetLineLevels 0 40 40 40");
+            Command("SetLineLevels 0 40 40 40");
             bool goalHour = DateTime.Now.AddMinutes(30).Hour >= 8 && DateTime.Now.AddMinutes(30).Hour < 23;
             EngineHost.Pause(true);
             Assert.True(Logged("Notification> cancelled 3"));
@@ -177,7 +165,7 @@ namespace Tests
         public void UpgradesVibrateOnlyWhileVibrationsAreOn()
         {
             GameScript game = StartGame();
-            Cmd("SetBalance 1 1");
+            Command("SetBalance 1 1");
             Run(0.1f);
             Tap("Line0/UI/ButtonUpgrades/ButtonSpeed");
             Assert.Equal(1, iOSHapticFeedback.TriggerCount(iOSHapticFeedback.iOSFeedbackType.ImpactLight));
@@ -192,55 +180,55 @@ namespace Tests
         public void DevConsoleCommandsChangeTheGame()
         {
             GameScript game = StartGame();
-            Cmd("SetBalance 500");
+            Command("SetBalance 500");
             Assert.True(GameScript.CurrentBalance == 500);
-            Cmd("BigMoney");
+            Command("BigMoney");
             Assert.True(GameScript.CurrentBalance > 1e170);
-            Cmd("SetLevel 3");
-            Cmd("UnlockAll");
+            Command("SetLevel 3");
+            Command("UnlockAll");
             Run(0.1f);
             Assert.Equal("Level 4", TextAt("Canvas/TopBanner/LevelText"));
             Assert.Equal(game.Levels.Count - 1, game.FactoryLevel);
-            Cmd("SetMachine 1 2");
+            Command("SetMachine 1 2");
             Assert.True(Shown("Line0(Clone)/Machines/Machine2") && !Shown("Line0(Clone)/Machines/Machine0"));
-            Cmd("SetEmoji 0 3");
+            Command("SetEmoji 0 3");
             Assert.Same(game.LevelObjects[3], game.Levels[0].InputPrefab);
-            Cmd("SetLineLevels 0 5 6 7");
+            Command("SetLineLevels 0 5 6 7");
             Assert.Equal("56/min", TextAt("Line0/UI/ButtonUpgrades/ButtonFrequency/Button/Layout/Level"));
-            Cmd("AutoPlay true");
+            Command("AutoPlay true");
             EngineHost.Frame();
-            Cmd("AutoPlay false");
+            Command("AutoPlay false");
             Assert.Equal("62/min", TextAt("Line0/UI/ButtonUpgrades/ButtonFrequency/Button/Layout/Level"));
-            Cmd("SpeedBonus 3");
+            Command("SpeedBonus 3");
             Assert.Equal(3f, Time.timeScale);
-            Cmd("SpawnBonus");
+            Command("SpawnBonus");
             EngineHost.Frame();
             Assert.True(GameScript.NextIsBonus);
-            Cmd("AskRating true");
+            Command("AskRating true");
             Assert.Equal("Do you enjoy the game?\nPlease rate it!", TextAt(Popup + "/Text"));
             Tap(Popup + "/SimpleButton");
-            Cmd("AskPushNotifs true");
+            Command("AskPushNotifs true");
             Assert.Equal("Do you want to be told when your factory needs you?", TextAt(Popup + "/Text"));
             Tap(Popup + "/SimpleButton");
-            Cmd("ShowXP false");
+            Command("ShowXP false");
             Assert.False(Shown("Canvas/TopBanner/XPText"));
-            Cmd("HapticTicksInterval 10");
+            Command("HapticTicksInterval 10");
             Assert.Equal(10f, LevelScript.TickInterval);
-            Cmd("HapticTicksInterval 55");
-            Cmd("SaveDefaultConfig");
+            Command("HapticTicksInterval 55");
+            Command("SaveDefaultConfig");
             Assert.Contains("\"panels\"", File.ReadAllText(Path.Combine(DataPath, "config.json")));
-            Cmd("DumpPlacementIds");
+            Command("DumpPlacementIds");
             Assert.True(Logged("Rewarded : REWARDED_AD_UNIT_ID_A") && Logged("Interstitials : INTERSTITIAL_AD_UNIT_ID_A"));
             RunUntil(() => AdsManagerScript.Instance.IsRewardedAdAvailable("Star"));
-            Cmd("TestRewarded");
+            Command("TestRewarded");
             RunUntil(() => Logged("Callback: True"));
             Run(0.2f);
-            Cmd("TestInterstitial");
+            Command("TestInterstitial");
             RunUntil(() => Count("Callback: True") == 2);
             Assert.True(Logged("MoPub: ShowInterstitialAd INTERSTITIAL_AD_UNIT_ID_A"));
 
             game.SaveGame();
-            Cmd("ResetSave");
+            Command("ResetSave");
             RunUntil(() => GameScript.Instance != game && GameScript.IsSaveLoaded);
             Assert.Equal(0, GameScript.Instance.FactoryLevel);
             Assert.True(GameScript.CurrentBalance == 0);
@@ -258,7 +246,7 @@ namespace Tests
             Tap("Canvas/VIPPopupLayer/Close");
             RunUntil(() => Logged("Banner_shown"));
             Assert.True(Logged("MoPub: InitializeSdk REWARDED_AD_UNIT_ID_A") && Logged("MoPub: CreateBanner BANNER_AD_UNIT_ID_A"));
-            Cmd("SetLevel 2");
+            Command("SetLevel 2");
             RunUntil(() => Ready(X2) && ads.IsRewardedAdAvailable("Double"));
             MoPubAndroid.NextShowOutcome = MoPubAndroid.ShowOutcome.Skip;
             Tap(X2);
@@ -271,7 +259,7 @@ namespace Tests
             for (int i = 2; i <= 3; i++)
             {
                 RunUntil(() => ads.IsRewardedAdAvailable("Star"));
-                Cmd("TestRewarded");
+                Command("TestRewarded");
                 RunUntil(() => Count("Callback: True") == i - 1);
                 Assert.Equal(i == 3, Logged("Tenjin> event 3rd_rewarded"));
             }

@@ -18,20 +18,9 @@ namespace Tests
     {
         const string AdError = "Canvas/AdErrorPopup";
 
-        static void Cmd(string line) => CommandHandlers.RunCommand(line);
-
-        int Count(string part) => Log.Count(l => l.Contains(part));
-
         void WriteConfig(string json) => File.WriteAllText(Path.Combine(DataPath, "config.json"), json);
 
         void WritePanels(params string[] names) => WriteConfig("{\"panels\":[" + string.Join(",", names.Select(n => "{\"name\":\"" + n + "\"}")) + "]}");
-
-        void ExpectError(string message)
-        {
-            RunUntil(() => Shown(AdError));
-            Assert.Equal(message, TextAt(AdError + "/Message"));
-            Tap(AdError + "/OK");
-        }
 
         [Fact]
         public void ConfigUnitsReplaceTheDefaultsOfTheirTypeAndPlacementsMapToKeysByTheirName()
@@ -43,7 +32,7 @@ namespace Tests
             Assert.True(ads.IsRewardedAdAvailable("star"));
             Assert.False(ads.IsRewardedAdAvailable("Double"));
             Assert.True(Logged("Invalid ad unit doubleRewarded"));
-            Cmd("DumpPlacementIds");
+            Command("DumpPlacementIds");
             Assert.True(Logged("Rewarded : MY_STAR") && Logged("Interstitials : INTERSTITIAL_AD_UNIT_ID_A") && Logged("Banners : BANNER_AD_UNIT_ID_A"));
             Assert.True(Logged("MoPub: InitializeSdk MY_STAR"));
             bool? paid = null;
@@ -170,23 +159,23 @@ namespace Tests
         public void ConsoleConvertsArgumentsFillsDefaultsAndRejectsUnknownCommandsAndBadValues()
         {
             StartGame();
-            Cmd("SetBalance 2.5 1");
+            Command("SetBalance 2.5 1");
             Assert.True(GameScript.CurrentBalance == 2500);
-            Cmd("SetBalance 7");
+            Command("SetBalance 7");
             Assert.True(GameScript.CurrentBalance == 7);
-            Cmd("ShowXP false");
+            Command("ShowXP false");
             Assert.False(Shown("Canvas/TopBanner/XPText"));
-            Cmd("ShowXP");
+            Command("ShowXP");
             Assert.True(Shown("Canvas/TopBanner/XPText"));
-            Cmd("SetLevel 4");
-            Cmd("SetLevel four");
+            Command("SetLevel 4");
+            Command("SetLevel four");
             Assert.True(Logged("Bad value 'four'"));
             Assert.Equal(4, GameScript.XPLevel);
-            Cmd("SetLevel");
+            Command("SetLevel");
             Assert.Equal(0, GameScript.XPLevel);
-            Cmd("Teleport 3");
+            Command("Teleport 3");
             Assert.True(Logged("Unknown command: Teleport"));
-            Cmd("SetMachine 1");
+            Command("SetMachine 1");
             Assert.True(Logged("Missing argument machine"));
         }
 

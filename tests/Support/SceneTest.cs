@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using Example;
+using Opencoding.CommandHandlerSystem;
 using UnityEngine;
 using UnityEngine.UI;
 using Xunit;
@@ -110,6 +111,29 @@ namespace Tests
         protected bool Logged(string part)
         {
             return Log.Any(l => l.Contains(part));
+        }
+
+        protected int Count(string part)
+        {
+            return Log.Count(l => l.Contains(part));
+        }
+
+        /// <summary>
+        /// A line typed into the dev console.
+        /// </summary>
+        protected static void Command(string line)
+        {
+            CommandHandlers.RunCommand(line);
+        }
+
+        /// <summary>
+        /// Waits for the error popup, checks its message and closes it with OK.
+        /// </summary>
+        protected void ExpectError(string message)
+        {
+            RunUntil(() => Shown("Canvas/AdErrorPopup"));
+            Assert.Equal(message, TextAt("Canvas/AdErrorPopup/Message"));
+            Tap("Canvas/AdErrorPopup/OK");
         }
     }
 
