@@ -3,6 +3,7 @@ using System.Collections;
 using System.IO;
 using UnityEngine.Networking;
 using System;
+using System.Globalization;
 
 /// <summary>
 /// Downloads promo icons, videos and images for a placement, sending the last stored date so
@@ -72,7 +73,7 @@ internal class GPCImageDownloader : MonoBehaviour
         }
 
         DateTime pareCheck;
-        if (DateTime.TryParse(playerPrefVal, out pareCheck))
+        if (DateTime.TryParse(playerPrefVal, null, DateTimeStyles.AdjustToUniversal, out pareCheck))
         {
             return pareCheck;
         }

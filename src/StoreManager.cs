@@ -38,8 +38,8 @@ public class StoreManager : MonoBehaviour, IStoreListener
         }
         _initializing = true;
         var builder = ConfigurationBuilder.Instance(StandardPurchasingModule.Instance());
-        builder.AddProduct(VIPSubscription, ProductType.Subscription, 4.99m);
-        builder.AddProduct(RemoveAds, ProductType.NonConsumable, 5.99m);
+        builder.AddProduct(VIPSubscription, ProductType.Subscription);
+        builder.AddProduct(RemoveAds, ProductType.NonConsumable);
         UnityPurchasing.Initialize(this, builder);
     }
 

@@ -111,6 +111,26 @@ namespace Tests
             Assert.Equal("local copy", File.ReadAllText(Local("marble_meadow_square.mp4")));
         }
 
+        /// <summary>West of UTC the stored date still goes out as it was stored, so unchanged files get 304.</summary>
+        [Fact]
+        public void StoredDateIsSentUnshiftedOutsideUniversalTime()
+        {
+            Environment.SetEnvironmentVariable("TZ", "America/New_York");
+            TimeZoneInfo.ClearCachedData();
+            try
+            {
+                StartCrossPromo();
+                EngineHost.LoadScene("crosspromo");
+                GPCLogs.SetLevel(GPCLogs.LogLevel.ALL_EVENTS);
+                RunUntil(() => Log.Count(l => l.Contains("Resource didn't change")) >= 4);
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("TZ", null);
+                TimeZoneInfo.ClearCachedData();
+            }
+        }
+
         /// <summary>The stored date goes out as If-Modified-Since: an older or unreadable one downloads again.</summary>
         [Fact]
         public void StaleOrUnreadableStoredDateDownloadsTheFileAgain()

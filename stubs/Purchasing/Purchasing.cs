@@ -1,6 +1,7 @@
 // Stand-in for Unity IAP (UnityEngine.Purchasing), the billing service: the store API that
-// StoreManager uses. It answers unpaid: products exist with their configured prices, every
-// purchase fails with PaymentDeclined, restoring finds nothing and no product has a receipt.
+// StoreManager uses. It answers unpaid: products get their prices from the store's catalogue
+// (StoreStandIn.Catalogue), every purchase fails with PaymentDeclined, restoring finds nothing
+// and no product has a receipt.
 // Only a test's own StoreStandIn.NextPurchaseSucceeds makes one purchase succeed.
 using System;
 using System.Collections.Generic;
@@ -131,11 +132,13 @@ namespace UnityEngine.Purchasing
             return new ConfigurationBuilder();
         }
 
-        // price and isoCurrencyCode are stand-in only: the price the store will show.
-        public ConfigurationBuilder AddProduct(string id, ProductType type, decimal price = 0.99m, string isoCurrencyCode = "USD")
+        // A product that the store's catalogue does not hold cannot be bought.
+        public ConfigurationBuilder AddProduct(string id, ProductType type)
         {
+            decimal price;
+            bool known = StoreStandIn.Catalogue.TryGetValue(id, out price);
             Products.RemoveAll(p => p.definition.id == id);
-            Products.Add(new Product(new ProductDefinition(id, type), new ProductMetadata(price, isoCurrencyCode), true));
+            Products.Add(new Product(new ProductDefinition(id, type), new ProductMetadata(price, "USD"), known));
             return this;
         }
     }
