@@ -92,41 +92,32 @@ namespace Tests
             Assert.True(Logged("Ad appstart is displayed"));
         }
 
-        /// <summary>Job 22: files land on disk or in the cache; the next start gets 304 for unchanged ones.</summary>
+        /// <summary>Job 22: files land on disk or in the cache; the next start gets 304 for unchanged ones, west of UTC too.</summary>
         [Fact]
         public void DownloadedFilesAreKeptAndNotFetchedAgainWhenUnchanged()
         {
-            StartCrossPromo();
-            Assert.Equal(File.ReadAllBytes(Path.Combine(ServerDir(), "icons/marble_meadow_icon.png")), File.ReadAllBytes(Local("marble_meadow_icon.png")));
-            Assert.Equal(File.ReadAllBytes(Path.Combine(ServerDir(), "videos/marble_meadow_square.mp4")), File.ReadAllBytes(Local("marble_meadow_square.mp4")));
-            Assert.False(File.Exists(Local("marble_meadow_portrait.png")));
-            Assert.False(string.IsNullOrEmpty(PlayerPrefs.GetString("date_" + Local("marble_meadow_icon.png"))));
-
-            File.WriteAllText(Local("marble_meadow_icon.png"), "local copy");
-            File.WriteAllText(Local("marble_meadow_square.mp4"), "local copy");
-            EngineHost.LoadScene("crosspromo");
-            GPCLogs.SetLevel(GPCLogs.LogLevel.ALL_EVENTS);
-            RunUntil(() => Log.Count(l => l.Contains("Resource didn't change")) >= 4 && Logged("Placement homescreen_square is ready"));
-            Assert.Equal("local copy", File.ReadAllText(Local("marble_meadow_icon.png")));
-            Assert.Equal("local copy", File.ReadAllText(Local("marble_meadow_square.mp4")));
-        }
-
-        /// <summary>West of UTC the stored date still goes out as it was stored, so unchanged files get 304.</summary>
-        [Fact]
-        public void StoredDateIsSentUnshiftedOutsideUniversalTime()
-        {
+            string zone = Environment.GetEnvironmentVariable("TZ");
             Environment.SetEnvironmentVariable("TZ", "America/New_York");
             TimeZoneInfo.ClearCachedData();
             try
             {
                 StartCrossPromo();
+                Assert.Equal(File.ReadAllBytes(Path.Combine(ServerDir(), "icons/marble_meadow_icon.png")), File.ReadAllBytes(Local("marble_meadow_icon.png")));
+                Assert.Equal(File.ReadAllBytes(Path.Combine(ServerDir(), "videos/marble_meadow_square.mp4")), File.ReadAllBytes(Local("marble_meadow_square.mp4")));
+                Assert.False(File.Exists(Local("marble_meadow_portrait.png")));
+                Assert.False(string.IsNullOrEmpty(PlayerPrefs.GetString("date_" + Local("marble_meadow_icon.png"))));
+
+                File.WriteAllText(Local("marble_meadow_icon.png"), "local copy");
+                File.WriteAllText(Local("marble_meadow_square.mp4"), "local copy");
                 EngineHost.LoadScene("crosspromo");
                 GPCLogs.SetLevel(GPCLogs.LogLevel.ALL_EVENTS);
-                RunUntil(() => Log.Count(l => l.Contains("Resource didn't change")) >= 4);
+                RunUntil(() => Log.Count(l => l.Contains("Resource didn't change")) >= 4 && Logged("Placement homescreen_square is ready"));
+                Assert.Equal("local copy", File.ReadAllText(Local("marble_meadow_icon.png")));
+                Assert.Equal("local copy", File.ReadAllText(Local("marble_meadow_square.mp4")));
             }
             finally
             {
-                Environment.SetEnvironmentVariable("TZ", null);
+                Environment.SetEnvironmentVariable("TZ", zone);
                 TimeZoneInfo.ClearCachedData();
             }
         }
