@@ -298,7 +298,6 @@ public class AdsManagerScript : MonoBehaviour
                 callback.Invoke(false);
                 return;
             }
-            // For an unknown placement the callback is never invoked.
             if (CheckPlacement(placement, AdUnitsInterstitial))
             {
                 _currentAdCallback = callback;
@@ -306,6 +305,10 @@ public class AdsManagerScript : MonoBehaviour
                 _currentAdUnit = AdUnitsInterstitial[placement];
                 MoPubAndroid.ShowInterstitialAd(_currentAdUnit);
                 GameScript.LogAppEvent("Interstitial_attempt", "Ads", null, new Dictionary<string, object> { { "placement", _currentAdPlacement } }, false);
+            }
+            else
+            {
+                callback.Invoke(false);
             }
         }
         else
@@ -473,7 +476,7 @@ public class AdsManagerScript : MonoBehaviour
         }
 
         // If a pause is active when the SDK starts, ResumeBanner creates the banner later.
-        if (ConfigManager.Panel.showAdBanner && !GameScript.Instance.NoAds && _bannerPauseCpt == 0)
+        if (ConfigManager.Panel.showAdBanner && !GameScript.Instance.NoAds && _bannerPauseCpt == 0 && AdUnitsBanner.Count > 0)
         {
             string unit = UniqueValues(AdUnitsBanner)[0];
             MoPubAndroid.CreateBanner(unit, MoPubBase.AdPosition.BottomCenter);

@@ -145,8 +145,12 @@ internal class GPCImageDownloader : MonoBehaviour
             if (www.responseCode != 304)
             {
                 // This stores the server's Last-Modified value as it is, and it is sent back
-                // unchanged on the next request.
-                SetPlacementDLDate(assetInfos, www.GetResponseHeaders()["Last-Modified"]);
+                // unchanged on the next request; a reply without one stores nothing.
+                string lastModified;
+                if (www.GetResponseHeaders().TryGetValue("Last-Modified", out lastModified))
+                {
+                    SetPlacementDLDate(assetInfos, lastModified);
+                }
 
                 // Icons and videos are written to disk, while portrait and landscape images are
                 // kept only in the displayer's cache.
@@ -176,6 +180,9 @@ internal class GPCImageDownloader : MonoBehaviour
             yield return new WaitForSeconds(2 * assetInfos.attempts);
             Load(assetInfos);
         }
+        // Both are released once the file or texture has been handed on.
+        www.Dispose();
+        www.downloadHandler.Dispose();
     }
 
 }

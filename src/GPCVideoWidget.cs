@@ -97,13 +97,13 @@ public class GPCVideoWidget : MonoBehaviour
         // Kept so a later click reports the video that is being shown.
         _currentVideoInfos = squareInfos;
         
-        GameScript.LogAppEvent("ShowXPromo", "XPromo", dimensions: new Dictionary<string, object> { { "app",squareAppName.text } });
+        GameScript.LogAppEvent("ShowXPromo", "XPromo", dimensions: new Dictionary<string, object> { { "app",squareInfos.app_name } });
 
         StartCoroutine(PlayVideo(squareInfos));
     }
 
     public void OnClick() {
-        GameScript.LogAppEvent("ClickXPromo", "XPromo", dimensions: new Dictionary<string, object> { { "app",squareAppName.text } });
+        GameScript.LogAppEvent("ClickXPromo", "XPromo", dimensions: new Dictionary<string, object> { { "app",_currentVideoInfos.app_name } });
         crosspromoManager.HandleVideoClick(_currentVideoInfos);
     }
 }

@@ -1048,9 +1048,9 @@ public class GameScript : MonoBehaviour
                     }
                     SaveGame();
                     UpdatePushNotifs();
+                    LogAppEvent("UnlockedLine", "Progression", null, new Dictionary<string, object> { { "line", _currentFactoryLevel } }, true);
                 }
             }
-            LogAppEvent("UnlockedLine", "Progression", null, new Dictionary<string, object> { { "line", _currentFactoryLevel } }, true);
             RefreshUnlockWithAds();
         }
     }
@@ -1270,9 +1270,9 @@ public class GameScript : MonoBehaviour
                 }
                 else if (camy > camBorder)
                 {
-                    // Past the top, the camera is pulled back down to camBorder and the fling is
-                    // cancelled.
-                    camy = Mathf.Min(camBorder, camy - dt * -camy * 10);
+                    // Past the top, the camera eases back down toward camBorder at a rate
+                    // proportional to the overshoot, and the fling is cancelled.
+                    camy = Mathf.Max(camBorder, camy - dt * (camy - camBorder) * 10);
                     _prevCamVelocity = 0.0f;
                 }
                 camy = Mathf.Clamp(camy, -2.5f, camBorder + 2.5f);
@@ -1406,7 +1406,7 @@ public class GameScript : MonoBehaviour
     private void LateUpdate()
     {
         if (!_initialized) return;
-        NextFrenzyTick -= FrienzyRatio * 4 * Time.unscaledTime;
+        NextFrenzyTick -= FrienzyRatio * 4 * Time.unscaledDeltaTime;
         if (NextFrenzyTick <= 0)
         {
             NextFrenzyTick = 1.0f;
@@ -1611,7 +1611,7 @@ public class GameScript : MonoBehaviour
             {
                 _nextLevel.ButtonUnlockWithAds.color = new Color(0.2f, 0.2f, 0.2f);
                 _nextLevel.ButtonUnlockWithAds.material = null;
-                _nextLevel.ButtonUnlockWithAds.GetComponent<EventTrigger>().enabled = true;
+                _nextLevel.ButtonUnlockWithAds.GetComponent<EventTrigger>().enabled = false;
             }
             _nextLevel.UnlockWithAdsCostText.text = _unlockWithAdsCount.ToString() + "/" + ConfigManager.Instance.PanelConfig.unlockWithAdsNeeded;
         }
@@ -1699,8 +1699,8 @@ public class GameScript : MonoBehaviour
 
     public void LevelUpClicked()
     {
-        // Level-up requires XP strictly greater than the requirement.
-        if (CurrentXP > NextLevelXpNeeded)
+        // Level-up requires XP to reach the requirement, as the level-up button does.
+        if (CurrentXP >= NextLevelXpNeeded)
         {
             ConfigManager.Instance.UpdatePanels();
             Haptic(iOSHapticFeedback.iOSFeedbackType.ImpactLight);
@@ -1779,10 +1779,7 @@ public class GameScript : MonoBehaviour
                                         if (dblBonus)
                                         {
                                             if (!NoAds) LogAppEvent("Star_shown", "Bonus");
-                                            // The doubled star reward is multiplied by
-                                            // bonusMultiplier, the same factor already applied
-                                            // below the double-bonus level.
-                                            CurrentBalance += gain * ConfigManager.Panel.bonusMultiplier;
+                                            CurrentBalance += gain * 2;
                                         }
                                         else
                                         {

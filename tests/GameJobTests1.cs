@@ -211,7 +211,7 @@ namespace Tests
             for (int i = 1; i <= 3; i++)
             {
                 RunUntilAdReady();
-                Run(0.1f);
+                RunUntil(() => line.ButtonUnlockWithAds.GetComponent<EventTrigger>().enabled);
                 Assert.True(line.ButtonUnlockWithAds.gameObject.activeInHierarchy);
                 TapOn(line.ButtonUnlockWithAds);
                 int count = i;
@@ -297,9 +297,13 @@ namespace Tests
             Assert.True(Shown(Top + "BonusButton/AdIcon"));
             Tap(Top + "BonusButton");
             RunUntil(() => game.FrienzyRatio > 0);
+            int ticks = iOSHapticFeedback.TriggerCount(iOSHapticFeedback.iOSFeedbackType.SelectionChange);
             Run(1.1f);
             Assert.Equal(7, Time.timeScale, 2);
             Assert.True(game.postProcessingProfile.bloom.enabled);
+            // Haptic ticks speed up with the frenzy over its six seconds, to four a second at most.
+            RunUntil(() => game.FrienzyRatio >= 1);
+            Assert.InRange(iOSHapticFeedback.TriggerCount(iOSHapticFeedback.iOSFeedbackType.SelectionChange) - ticks, 1, 24);
         }
 
         [Fact]

@@ -330,6 +330,16 @@ namespace Tests
             Tap(widget);
             Assert.True(Logged("FB> event ClickXPromo {app: Marble Meadow"));
             Assert.True(Logged("OpenURL: https://store.example/apps/marble-meadow"));
+
+            // Without an app name text the widget still plays and logs the app.
+            var square = Find("Canvas/SquareVideo").GetComponent<GPCVideoWidget>();
+            square.gameObject.SetActive(false);
+            square.squareAppName = null;
+            square.gameObject.SetActive(true);
+            RunUntil(() => Shown(widget));
+            Assert.Equal(2, Count("FB> event ShowXPromo {app: Marble Meadow"));
+            Tap(widget);
+            Assert.Equal(2, Count("FB> event ClickXPromo {app: Marble Meadow"));
         }
     }
 }

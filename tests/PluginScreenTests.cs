@@ -2,7 +2,10 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Threading;
+using System.Threading.Tasks;
 using UnityEngine;
 using UnityEngine.UI;
 using Xunit;
@@ -92,13 +95,16 @@ namespace Tests
             Assert.True(Logged("Ad appstart is displayed"));
         }
 
-        /// <summary>Job 22: files land on disk or in the cache; the next start gets 304 for unchanged ones, west of UTC too.</summary>
+        /// <summary>Job 22: files land on disk or in the cache; the next start gets 304 for unchanged ones, west of UTC too;
+        /// a server that sends no Last-Modified still has its files kept.</summary>
         [Fact]
         public void DownloadedFilesAreKeptAndNotFetchedAgainWhenUnchanged()
         {
             string zone = Environment.GetEnvironmentVariable("TZ");
+            string serverUrl = Environment.GetEnvironmentVariable("GPC_SERVER_URL");
             Environment.SetEnvironmentVariable("TZ", "America/New_York");
             TimeZoneInfo.ClearCachedData();
+            HttpListener undated = new HttpListener();
             try
             {
                 StartCrossPromo();
@@ -114,12 +120,46 @@ namespace Tests
                 RunUntil(() => Log.Count(l => l.Contains("Resource didn't change")) >= 4 && Logged("Placement homescreen_square is ready"));
                 Assert.Equal("local copy", File.ReadAllText(Local("marble_meadow_icon.png")));
                 Assert.Equal("local copy", File.ReadAllText(Local("marble_meadow_square.mp4")));
+
+                File.Delete(Local("marble_meadow_icon.png"));
+                File.Delete(Local("marble_meadow_square.mp4"));
+                Environment.SetEnvironmentVariable("GPC_SERVER_URL", ServeWithoutDates(undated));
+                Log.Clear();
+                EngineHost.LoadScene("crosspromo");
+                GPCLogs.SetLevel(GPCLogs.LogLevel.ALL_EVENTS);
+                RunUntil(() => Logged("Placement homescreen_square is ready") && Logged("video of homescreen_square is on disk"));
+                Assert.Equal(File.ReadAllBytes(Path.Combine(ServerDir(), "icons/marble_meadow_icon.png")), File.ReadAllBytes(Local("marble_meadow_icon.png")));
+                Assert.Equal(File.ReadAllBytes(Path.Combine(ServerDir(), "videos/marble_meadow_square.mp4")), File.ReadAllBytes(Local("marble_meadow_square.mp4")));
             }
             finally
             {
+                undated.Close();
+                Environment.SetEnvironmentVariable("GPC_SERVER_URL", serverUrl);
                 Environment.SetEnvironmentVariable("TZ", zone);
                 TimeZoneInfo.ClearCachedData();
             }
+        }
+
+        /// <summary>Serves the server stand-in's files from this test, with no Last-Modified header; gives its URL.</summary>
+        static string ServeWithoutDates(HttpListener server)
+        {
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            string url = "http://127.0.0.1:" + ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            server.Prefixes.Add(url + "/");
+            server.Start();
+            Task.Run(() =>
+            {
+                while (server.IsListening)
+                {
+                    HttpListenerContext context = server.GetContext();
+                    byte[] body = File.ReadAllBytes(Path.Combine(ServerDir(), context.Request.Url.AbsolutePath.TrimStart('/')));
+                    context.Response.OutputStream.Write(body, 0, body.Length);
+                    context.Response.Close();
+                }
+            });
+            return url;
         }
 
         /// <summary>The stored date goes out as If-Modified-Since: an older or unreadable one downloads again.</summary>

@@ -60,6 +60,9 @@ namespace Tests
             ads.ShowInstertitial("Star", s => shown = s);
             Assert.False(shown);
             Assert.Equal(1, Count("MoPub: ShowInterstitialAd"));
+            shown = null;
+            ads.ShowInstertitial("Nowhere", s => shown = s, true);
+            Assert.False(shown);
 
             Run(0.2f);
             MoPubAndroid.NextShowOutcome = MoPubAndroid.ShowOutcome.Fail;
