@@ -180,7 +180,7 @@ internal class GPCImageDownloader : MonoBehaviour
             yield return new WaitForSeconds(2 * assetInfos.attempts);
             Load(assetInfos);
         }
-        // Both are released once the file or texture has been handed on.
+        // Both are released once the file or texture has been handed on, or the retry started.
         www.Dispose();
         www.downloadHandler.Dispose();
     }

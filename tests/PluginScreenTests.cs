@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Net.Sockets;
 using System.Threading;
 using System.Threading.Tasks;
 using UnityEngine;
@@ -143,10 +142,7 @@ namespace Tests
         /// <summary>Serves the server stand-in's files from this test, with no Last-Modified header; gives its URL.</summary>
         static string ServeWithoutDates(HttpListener server)
         {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            string url = "http://127.0.0.1:" + ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
+            string url = "http://127.0.0.1:" + CrossPromoServer.FreePort();
             server.Prefixes.Add(url + "/");
             server.Start();
             Task.Run(() =>

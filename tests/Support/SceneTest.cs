@@ -145,6 +145,16 @@ namespace Tests
     {
         static Process _server;
 
+        /// <summary>A port of this machine that nothing listens on.</summary>
+        public static int FreePort()
+        {
+            var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
+        }
+
         public static void Start()
         {
             if (_server != null)
@@ -156,10 +166,7 @@ namespace Tests
             {
                 dir = Path.GetDirectoryName(dir);
             }
-            var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
-            listener.Start();
-            int port = ((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
+            int port = FreePort();
             var start = new ProcessStartInfo("sh", Path.Combine(dir, "stubs/CrossPromo/server/serve.sh"));
             start.Environment["PORT"] = port.ToString();
             start.RedirectStandardError = true;
