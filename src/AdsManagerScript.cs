@@ -221,10 +221,10 @@ public class AdsManagerScript : MonoBehaviour
     /// Several placements can share one unit. This keeps each unit once, in the order first met, so
     /// SDK calls are not repeated.
     /// </summary>
-    string[] UniqueValues(Dictionary<string, string> adUnitsBanner)
+    string[] UniqueValues(Dictionary<string, string> adUnits)
     {
         List<string> result = new List<string>();
-        foreach (string s in adUnitsBanner.Values)
+        foreach (string s in adUnits.Values)
         {
             if (!result.Contains(s))
                 result.Add(s);

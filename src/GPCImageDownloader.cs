@@ -72,10 +72,10 @@ internal class GPCImageDownloader : MonoBehaviour
             return DateTime.MinValue;
         }
 
-        DateTime pareCheck;
-        if (DateTime.TryParse(playerPrefVal, null, DateTimeStyles.AdjustToUniversal, out pareCheck))
+        DateTime parsed;
+        if (DateTime.TryParse(playerPrefVal, null, DateTimeStyles.AdjustToUniversal, out parsed))
         {
-            return pareCheck;
+            return parsed;
         }
         else
         {
@@ -88,9 +88,9 @@ internal class GPCImageDownloader : MonoBehaviour
         return GetURLDateTime(rscURL).ToString("r");
     }
 
-    private static void SetPlacementDLDate(LoadingInfos placement, string lastChangeDate)
+    private static void SetPlacementDLDate(LoadingInfos infos, string lastChangeDate)
     {
-        string fileName = GPCTools.FilenameFromURL(placement.url);
+        string fileName = GPCTools.FilenameFromURL(infos.url);
         string playerPref = "date_" + fileName;
         PlayerPrefs.SetString(playerPref, lastChangeDate);
     }

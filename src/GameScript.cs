@@ -465,7 +465,6 @@ public class GameScript : MonoBehaviour
             // double-bonus level, unless ads are removed.
             if (!NoAds && _currentXPLevel >= ConfigManager.Panel.xpLevelsBeforDouble) 
             {
-                string placement = _currentAdPacement;
                 AdsManagerScript.Instance.ShowInstertitial(_currentAdPacement, delegate (bool success) {});//Don't care about succes
             }
         }
@@ -514,8 +513,8 @@ public class GameScript : MonoBehaviour
                     // Adding time keeps what remains and appends the extension, then restarts the
                     // clock. Example: 5 minutes left and an extension of 10 gives a duration of 15
                     // starting now.
-                    float _currentTitme = _DoubleDuration - (float)(DateTime.UtcNow - _MultiplyerStart).TotalMinutes;
-                    _DoubleDuration = ConfigManager.Panel.doubleBonusExtend + _currentTitme;
+                    float remainingMinutes = _DoubleDuration - (float)(DateTime.UtcNow - _MultiplyerStart).TotalMinutes;
+                    _DoubleDuration = ConfigManager.Panel.doubleBonusExtend + remainingMinutes;
                     _MultiplyerStart = DateTime.UtcNow;
                     LogAppEvent("AddTime_shown", "Ads");
                     UpdatePushNotifs();
@@ -745,7 +744,7 @@ public class GameScript : MonoBehaviour
         _multiplyerVideoImage = _multiplyerBonusButton.transform.Find("Video").GetComponent<Image>();
         _intance = this;
         //offset visible area on large screens
-        float r = (float)Screen.height / (float)Screen.width;
+        float r = (float)Screen.height / Screen.width;
         float ir = 16f / 9f;
         float mir = 4f / 3f;
         float mr = 812f / 375f;
@@ -791,8 +790,8 @@ public class GameScript : MonoBehaviour
 
         // emojiOrder can reorder which item prefab a line uses. Missing or out-of-range entries
         // fall back to the line's own index.
-        int[] surge = ConfigManager.Panel.emojiOrder;
-        int[] processorPack = ConfigManager.Panel.lineMachines;
+        int[] emojiOrder = ConfigManager.Panel.emojiOrder;
+        int[] lineMachines = ConfigManager.Panel.lineMachines;
         for (int i = 0; i < LevelObjects.Length; i++)
         {
             HugeNumber nextInput = gain.CurrentValue;
@@ -802,9 +801,9 @@ public class GameScript : MonoBehaviour
             Levels[i].UpgradeSpeedCosts = new HugeSequencePolynomial(nextCost * 0.5f, nextCost * 0.2, nextCost * 0.2);
             Levels[i].UpgradeFrequencyCosts = new HugeSequencePolynomial(nextCost, nextCost, nextCost);
             Levels[i].UpgradeGainCosts = new HugeSequencePolynomial(nextCost * 2f, nextCost * 2f, nextCost * 10f);
-            if (i < surge.Length && surge[i] < LevelObjects.Length)
+            if (i < emojiOrder.Length && emojiOrder[i] < LevelObjects.Length)
             {
-                Levels[i].InputPrefab = LevelObjects[surge[i]];
+                Levels[i].InputPrefab = LevelObjects[emojiOrder[i]];
             }
             else
             {
@@ -829,7 +828,7 @@ public class GameScript : MonoBehaviour
             // 4, 9.
             unlockLevel += Mathf.FloorToInt(Mathf.Pow(i, ConfigManager.Panel.LevelPerLinesPower) * ConfigManager.Panel.LevelPerLinesMul + 1);
             // Machine presets repeat cyclically when there are more lines than presets.
-            Levels[i].SetProcessor(processorPack[i % processorPack.Length]);
+            Levels[i].SetProcessor(lineMachines[i % lineMachines.Length]);
             Levels[i].SetLayer(i);
             gain.Next();
             cost.Next();
@@ -1450,8 +1449,7 @@ public class GameScript : MonoBehaviour
                 _multiplyerBonusButton.GetComponent<EventTrigger>().enabled = false;
                 _multiplyerInternetNeeded.SetActive(Application.internetReachability == NetworkReachability.NotReachable);
             }
-            float _duration = ConfigManager.Panel.doubleBonusDuration;
-            DoubleGainsText.SetLocText("gainmultformat", ((int)_duration).ToString());
+            DoubleGainsText.SetLocText("gainmultformat", ((int)ConfigManager.Panel.doubleBonusDuration).ToString());
         }
         //Balance
         if (CurrentBalance > 1000)
@@ -1525,12 +1523,11 @@ public class GameScript : MonoBehaviour
         //Multiplyer
         if (MultiplyerOn)
         {
-            float _duration = _DoubleDuration;
             DateTime now = DateTime.UtcNow;
-            TimeSpan remaining = now - _MultiplyerStart;
+            TimeSpan elapsed = now - _MultiplyerStart;
             // The multiplier ends once the elapsed minutes exceed the stored duration. The fill
             // shows the fraction still left.
-            if (remaining.TotalMinutes > _duration)
+            if (elapsed.TotalMinutes > _DoubleDuration)
             {
                 MultiplyerOn = false;
                 _multiplyerBonusButton.gameObject.SetActive(true);
@@ -1540,8 +1537,8 @@ public class GameScript : MonoBehaviour
             {
                 _multiplyerBonusButton.gameObject.SetActive(false);
                 MultiplyerBonusStatus.gameObject.SetActive(true);
-                MultiplyerBonusFill.fillAmount = (_duration - (float)remaining.TotalMinutes) / _duration;
-                TimeSpan remTimer = _MultiplyerStart.AddMinutes(_duration) - now;
+                MultiplyerBonusFill.fillAmount = (_DoubleDuration - (float)elapsed.TotalMinutes) / _DoubleDuration;
+                TimeSpan remTimer = _MultiplyerStart.AddMinutes(_DoubleDuration) - now;
                 if (remTimer.Hours > 0)
                 {
                     MultiplyerBonusText.text = remTimer.Hours.ToString() + ":" + remTimer.Minutes.ToString("D2") + ":" + remTimer.Seconds.ToString("D2");
@@ -1583,11 +1580,11 @@ public class GameScript : MonoBehaviour
     {
         if (MultiplyerOn)
         {
-            TimeSpan _duration = DateTime.UtcNow - _MultiplyerStart;
-            float _currentTitme = _DoubleDuration - (float)_duration.TotalMinutes;
+            TimeSpan elapsed = DateTime.UtcNow - _MultiplyerStart;
+            float remainingMinutes = _DoubleDuration - (float)elapsed.TotalMinutes;
             // The add-time button appears only while the remaining time is below one base
             // duration.
-            MultiplyerAddTime.SetActive(_currentTitme < ConfigManager.Panel.doubleBonusDuration && _currentXPLevel >= ConfigManager.Panel.xpLevelsBeforDoubleExtend && AdsManagerScript.Instance.IsRewardedAdAvailable("AddTime"));
+            MultiplyerAddTime.SetActive(remainingMinutes < ConfigManager.Panel.doubleBonusDuration && _currentXPLevel >= ConfigManager.Panel.xpLevelsBeforDoubleExtend && AdsManagerScript.Instance.IsRewardedAdAvailable("AddTime"));
             MultiplyerAddText.SetLocText("gainaddformat", ConfigManager.Panel.doubleBonusExtend.ToString());
         }
         else
@@ -1633,14 +1630,14 @@ public class GameScript : MonoBehaviour
                 {
                     _level.LastUpgradeWithAds = DateTime.UtcNow;
                 }
-                TimeSpan remainingTime = DateTime.UtcNow - _level.LastUpgradeWithAds;
-                double mins = remainingTime.TotalMinutes;
+                TimeSpan elapsed = DateTime.UtcNow - _level.LastUpgradeWithAds;
+                double mins = elapsed.TotalMinutes;
                 bool canFreeUpgrade = false;
                 if (mins < ConfigManager.Panel.upgradeWithAdsCooldown)
                 {
                     // Seconds left in the cooldown, shown as m:ss. Example: a 5-minute cooldown
                     // with 70 s elapsed shows 3:50.
-                    int leftTime = (int)(60.0f * ConfigManager.Panel.upgradeWithAdsCooldown - remainingTime.TotalSeconds);
+                    int leftTime = (int)(60.0f * ConfigManager.Panel.upgradeWithAdsCooldown - elapsed.TotalSeconds);
                     int secs = leftTime % 60;
                     int mns = leftTime / 60;
                     _level.AdUpgradeText.SetLocText(mns + ":" + secs.ToString("00"));
@@ -1859,18 +1856,18 @@ public class GameScript : MonoBehaviour
         StartFrenzy(20, true);
     }
 
-    void StartFrenzy(float _duration=6, bool dailyFrenzy=false)
+    void StartFrenzy(float duration=6, bool dailyFrenzy=false)
     {
         _inFrenzy = true;
         postProcessingProfile.bloom.enabled = true;
         postProcessingProfile.chromaticAberration.enabled = true;
         // SetUpdate(true) runs these tweens on unscaled time, so the time-scale change does not
         // speed them up.
-        DOTween.To(() => FrienzyRatio, x => FrienzyRatio = x, 1, _duration).SetUpdate(true).OnUpdate(delegate ()
+        DOTween.To(() => FrienzyRatio, x => FrienzyRatio = x, 1, duration).SetUpdate(true).OnUpdate(delegate ()
         {
             UpdatePostProcessing();
         });
-        DOTween.To(() => FrienzyRatio, x => FrienzyRatio = x, 0, _duration*2.5f).SetDelay(_duration).SetUpdate(true).OnUpdate(delegate ()
+        DOTween.To(() => FrienzyRatio, x => FrienzyRatio = x, 0, duration*2.5f).SetDelay(duration).SetUpdate(true).OnUpdate(delegate ()
         {
             UpdatePostProcessing();
         });
@@ -1878,8 +1875,8 @@ public class GameScript : MonoBehaviour
         // rises to 7 over 1 s first.
         float origTS = Time.timeScale;
         DOTween.To(() => Time.timeScale, x => Time.timeScale = x, 7.0f, 1.0f).SetUpdate(true);
-        DOTween.To(() => Time.timeScale, x => Time.timeScale = x, origTS, 2.0f).SetDelay(_duration +1).SetUpdate(true);
-        DOVirtual.DelayedCall(_duration + 1, delegate ()
+        DOTween.To(() => Time.timeScale, x => Time.timeScale = x, origTS, 2.0f).SetDelay(duration +1).SetUpdate(true);
+        DOVirtual.DelayedCall(duration + 1, delegate ()
         {
             if(dailyFrenzy)
             {
@@ -1939,7 +1936,7 @@ public class GameScript : MonoBehaviour
         BonusButtonFill.DOKill(false);
         BonusButtonFill.fillAmount = 1.0f;
         // The bonus button stays up for 10 s of unscaled time, then hides itself.
-        Tween tween = BonusButtonFill.DOFillAmount(0.0f, 10).SetEase(Ease.Linear).SetUpdate(true).OnComplete(delegate ()
+        BonusButtonFill.DOFillAmount(0.0f, 10).SetEase(Ease.Linear).SetUpdate(true).OnComplete(delegate ()
         {
             BonusButton.gameObject.SetActive(false);
         });
@@ -2000,10 +1997,10 @@ public class GameScript : MonoBehaviour
             // This is the end of the profit multiplier. Only the part of the absence before this
             // moment counts at the higher rate. If the multiplier ended before the last save, all
             // hours count at the normal rate.
-            DateTime _end = _MultiplyerStart.AddMinutes(_DoubleDuration);
-            if (_end > lastSave)
+            DateTime multiplierEnd = _MultiplyerStart.AddMinutes(_DoubleDuration);
+            if (multiplierEnd > lastSave)
             {
-                doubleGainsHrs = Math.Min((_end - lastSave).TotalHours, totalHours);
+                doubleGainsHrs = Math.Min((multiplierEnd - lastSave).TotalHours, totalHours);
                 normalGainsHrs = totalHours - doubleGainsHrs;
             }
             else
@@ -2537,7 +2534,7 @@ public class GameScript : MonoBehaviour
             // The previous step is closed and the new one opened, so GameAnalytics sees a
             // continuous progression.
             GameAnalytics.NewProgressionEvent(GAProgressionStatus.Complete, kind, (step - 1).ToString());
-            GameAnalytics.NewProgressionEvent(GAProgressionStatus.Start, kind, (step).ToString());
+            GameAnalytics.NewProgressionEvent(GAProgressionStatus.Start, kind, step.ToString());
         }
         catch (Exception e)
         {

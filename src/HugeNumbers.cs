@@ -29,7 +29,7 @@ public struct HugeSequencePolynomial {
 
     public void Next() {
         level++;
-        CurrentValue = a * (double)(level*level) + b * (double) level + c;
+        CurrentValue = a * (level*level) + b * level + c;
     }
 
     /// <summary>
@@ -41,7 +41,7 @@ public struct HugeSequencePolynomial {
     }
 
     internal HugeNumber GetValue(int v) {
-        return a * (double)(v*v) + b * (double)v + c;
+        return a * (v*v) + b * v + c;
     }
 
     internal HugeNumber GetSum() {

@@ -226,7 +226,7 @@ public class LevelScript : MonoBehaviour
 
         Conveyer.Speed = frenziedSpeed;
         // The chute is never slower than 1.5, even when the main conveyor is stopped.
-        ConveyerChute.Speed = Mathf.Max(frenziedSpeed * 0.6f, 1.5f); ;
+        ConveyerChute.Speed = Mathf.Max(frenziedSpeed * 0.6f, 1.5f);
     }
 
     public void NexSpeedLevel()
@@ -404,7 +404,7 @@ public class LevelScript : MonoBehaviour
     /// </summary>
     void Start()
     {
-        for (int i = 0; i < 8; i++)
+        for (int i = 0; i < popupTexts.Length; i++)
         {
             GameObject po = Instantiate(this.PopupText, PopupText.transform.parent);
             var pos = (po.transform as RectTransform).anchoredPosition;
@@ -441,7 +441,7 @@ public class LevelScript : MonoBehaviour
 
         // Frenzy ratio 1 brings the spawn delay down to 0.2 s. Example: with Delay 3 and ratio
         // 0.5, the delay is 1.6 s.
-        double FrienziedDelay = Delay + (0.2 - Delay) * GameScript.Instance.FrienzyRatio;
+        double frenziedDelay = Delay + (0.2 - Delay) * GameScript.Instance.FrienzyRatio;
 
         // Go into "Fake mode" if we're too far for too long
         bool fakeMode = !SeenByCamera && Time.time > _lastInteraction + 10;
@@ -451,7 +451,7 @@ public class LevelScript : MonoBehaviour
         if (fakeMode != _fakeMode)
         {
             // The revenue timer restarts on every switch into or out of fake mode.
-            _nextFakeRevenue = FrienziedDelay;
+            _nextFakeRevenue = frenziedDelay;
             _fakeMode = fakeMode;
         }
 
@@ -468,7 +468,7 @@ public class LevelScript : MonoBehaviour
                 _nextFakeRevenue -= Time.deltaTime;
                 if (_nextFakeRevenue <= 0)
                 {
-                    _nextFakeRevenue = FrienziedDelay;
+                    _nextFakeRevenue = frenziedDelay;
                     CollectGain();
                 }
             }
@@ -491,7 +491,7 @@ public class LevelScript : MonoBehaviour
             // No more than 21 live items at once. Spawning pauses until items leave.
             if (_nextSpawn <= 0 && _objects.Count <= 20)
             {
-                _nextSpawn = FrienziedDelay;
+                _nextSpawn = frenziedDelay;
 
                 GameObject instantiatedItem;
                 if (ObjetPool.Count == 0)
@@ -567,7 +567,7 @@ public class LevelScript : MonoBehaviour
                         transformableObject.Collected = true;
 
                         // Rotates through the 8 pooled popups.
-                        popOffset = (popOffset + 1) % 8;
+                        popOffset = (popOffset + 1) % popupTexts.Length;
                         popupTexts[popOffset].Popup("+$" + gain);
                     }
                 }
@@ -590,7 +590,7 @@ public class LevelScript : MonoBehaviour
         var gain = ItemGains.CurrentValue;
         if (GameScript.MultiplyerOn)
         {
-            gain *= (HugeNumber)2d;
+            gain *= 2;
         }
         GameScript.CurrentBalance += gain;
         GameScript.CurrentXP += gain;
@@ -715,10 +715,10 @@ public class LevelScript : MonoBehaviour
     {
         // Example: Delay 3 s gives 20 items/min. Each is worth ItemGains, scaled by 0.35 at speed
         // level 0 up to 0.5 at level 99.
-        HugeNumber baseOutput = ItemGains.CurrentValue * (HugeNumber)(60.0 / Delay);
+        HugeNumber baseOutput = ItemGains.CurrentValue * (60.0 / Delay);
         float t = Mathf.Clamp01(UpgradeSpeedCosts.level / 99f);
 
-        baseOutput *= (HugeNumber)(double)Mathf.Lerp(0.35f, 0.5f, t);
+        baseOutput *= Mathf.Lerp(0.35f, 0.5f, t);
 
         return baseOutput;
     }
@@ -731,7 +731,7 @@ public class LevelScript : MonoBehaviour
 
         int tickPerMinute = 320;
 
-        return baseGain * (HugeNumber)(tickPerMinute * minutes);
+        return baseGain * (tickPerMinute * minutes);
     }
 
     internal FactorySaveData GetSaveData()

@@ -28,17 +28,17 @@ namespace Assets
         {
             Debug.Log("JSON> Loading " + filePath);
 
-            string cryptPath = Path.Combine(Application.persistentDataPath, filePath);
+            string path = Path.Combine(Application.persistentDataPath, filePath);
             // A missing file is not an error: callers get default(T), which is null for reference
             // types, so they must handle it.
-            if (!File.Exists(cryptPath))
+            if (!File.Exists(path))
             {
                 Debug.Log("JSON> File not found " + filePath);
                 return default(T);
             }
 
             T result;
-            using (StreamReader sr = new StreamReader(cryptPath))
+            using (StreamReader sr = new StreamReader(path))
             {
                 var serializer = JsonSerializer.Create(new JsonSerializerSettings());
                 result = (T)serializer.Deserialize(sr, typeof(T));
