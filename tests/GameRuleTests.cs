@@ -2,7 +2,7 @@ using System;
 using System.Linq;
 using UnityEngine;
 using Xunit;
-using static Tests.GameJobTests1;
+using static Tests.GameplayTests;
 
 namespace Tests
 {

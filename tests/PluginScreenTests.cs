@@ -55,7 +55,6 @@ namespace Tests
                 && Logged("video of homescreen_square is on disk"));
         }
 
-        /// <summary>Job 21.</summary>
         [Fact]
         public void ReadySdkMakesThePlacementsAndEachButtonShowsItsKind()
         {
@@ -94,7 +93,7 @@ namespace Tests
             Assert.True(Logged("Ad appstart is displayed"));
         }
 
-        /// <summary>Job 22: files land on disk or in the cache; the next start gets 304 for unchanged ones, west of UTC too;
+        /// <summary>Files land on disk or in the cache; the next start gets 304 for unchanged ones, west of UTC too;
         /// a server that sends no Last-Modified still has its files kept.</summary>
         [Fact]
         public void DownloadedFilesAreKeptAndNotFetchedAgainWhenUnchanged()
@@ -225,7 +224,6 @@ namespace Tests
 
         static string ServerFile(string file) => Path.Combine(ServerDir(), "icons", file);
 
-        /// <summary>Job 23.</summary>
         [Fact]
         public void ShownInterstitialSwitchesImageWhenTheScreenRotates()
         {
@@ -242,7 +240,6 @@ namespace Tests
             Assert.Same(Cached("marble_meadow_portrait.png"), image.texture);
         }
 
-        /// <summary>Job 24.</summary>
         [Fact]
         public void LogsShowOnlyWhatTheLevelAllows()
         {
@@ -264,7 +261,6 @@ namespace Tests
             Check(GPCLogs.LogLevel.FEW_EVENTS, "few", "error", "warning");
         }
 
-        /// <summary>Job 25.</summary>
         [Fact]
         public void EachHapticButtonTriggersItsFeedbackType()
         {

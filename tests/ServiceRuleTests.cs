@@ -11,7 +11,7 @@ using Xunit;
 namespace Tests
 {
     /// <summary>
-    /// Rules of the services the game jobs rest on: ads, localization, JSON files, Tenjin, the dev
+    /// Rules of the services the game rests on: ads, localization, JSON files, Tenjin, the dev
     /// console's typed arguments, unpaid purchases and the config panels.
     /// </summary>
     public class ServiceRuleTests : SceneTest

@@ -12,10 +12,10 @@ using Xunit;
 namespace Tests
 {
     /// <summary>
-    /// Jobs 11 to 20 of the game scene: settings, purchases, prompts, notifications, analytics,
-    /// haptics, dev console, ads, localization and the cross-promo widget.
+    /// The game scene's settings, purchases, prompts, notifications, analytics, haptics, dev console,
+    /// ads, localization and the cross-promo widget.
     /// </summary>
-    public class GameJobTests2 : SceneTest
+    public class GameServicesTests : SceneTest
     {
         const string X2 = "Canvas/TopBanner/MultiplyerButton0";
         const string Popup = "Canvas/PopupLayer";

@@ -13,8 +13,11 @@ using Xunit;
 
 namespace Tests
 {
-    /// <summary>Jobs 1 to 10 of the game scene, driven as a player would.</summary>
-    public class GameJobTests1 : SceneTest
+    /// <summary>
+    /// The game scene's lines, items, upgrades, unlocks, levels, bonuses, swipes, scrolling and saves,
+    /// driven as a player would.
+    /// </summary>
+    public class GameplayTests : SceneTest
     {
         const string Top = "Canvas/TopBanner/", Popup = "Canvas/PopupLayer/", Speed = "Line0/UI/ButtonUpgrades/ButtonSpeed";
 
