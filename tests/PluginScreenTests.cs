@@ -115,7 +115,7 @@ namespace Tests
                 File.WriteAllText(Local("marble_meadow_square.mp4"), "local copy");
                 EngineHost.LoadScene("crosspromo");
                 GPCLogs.SetLevel(GPCLogs.LogLevel.ALL_EVENTS);
-                RunUntil(() => Log.Count(l => l.Contains("Resource didn't change")) >= 4 && Logged("Placement homescreen_square is ready"));
+                RunUntil(() => Count("Resource didn't change") >= 4 && Logged("Placement homescreen_square is ready"));
                 Assert.Equal("local copy", File.ReadAllText(Local("marble_meadow_icon.png")));
                 Assert.Equal("local copy", File.ReadAllText(Local("marble_meadow_square.mp4")));
 
